@@ -105,7 +105,9 @@ public sealed class FilterTextReader : TextReader
                     if (maxChars < 8192)
                         maxChars = 8192;
                     Char[] extendedBuffer = new Char[maxChars];
-                    UInt32 textResult = (UInt32)(ifilter.GetText(ref maxChars, extendedBuffer));
+                    GCHandle pinnedBuffer = GCHandle.Alloc(extendedBuffer, GCHandleType.Pinned);
+                    UInt32 textResult = (UInt32)(ifilter.GetText(ref maxChars, pinnedBuffer.AddrOfPinnedObject()));
+                    pinnedBuffer.Free();
                     switch (textResult)
                     {
                         //fill buffer 

@@ -14,6 +14,11 @@ internal sealed class Program
         Console.ForegroundColor = ConsoleColor.Gray;
     }
 
+    static int Main(string[] args)
+    {
+        return MainWork(args);
+    }
+
     static int MainWork(string[] args)
     {
         int retCode = RealMain(args);
