@@ -34,10 +34,9 @@ public static class FilterRegistry
         FilterEntry entry;
         if (!ifiltersByExtension.TryGetValue(extension, out entry))
         {
-            // A missing key makes every lookup after it miss as well
             String handler = extension.Length == 0 ? null : ReadDefaultValue(extension + @"\PersistentHandler");
-            String filterClsid = ReadDefaultValue(@"CLSID\" + handler + @"\PersistentAddinsRegistered\{89BCB740-6119-101A-BCB7-00DD010655AF}");
-            String module = ReadDefaultValue(@"CLSID\" + filterClsid + @"\InprocServer32");
+            String filterClsid = handler == null ? null : ReadDefaultValue(@"CLSID\" + handler + @"\PersistentAddinsRegistered\{89BCB740-6119-101A-BCB7-00DD010655AF}");
+            String module = filterClsid == null ? null : ReadDefaultValue(@"CLSID\" + filterClsid + @"\InprocServer32");
             if (module == null)
             {
                 return null;

@@ -7,7 +7,7 @@ using Xunit;
 /// <summary>
 /// Runs ExtractText.exe as a user does, and its classes as a .NET caller does, with the text filter the build registers
 /// </summary>
-public class ExtractTextTests
+public class ExtractTextTests : IDisposable
 {
     static readonly String BuildDir = AppDomain.CurrentDomain.BaseDirectory;
     static readonly String Registry = Path.GetFullPath(Path.Combine(BuildDir, "..", "registry"));
@@ -30,6 +30,11 @@ public class ExtractTextTests
         notes = text.ToString();
         File.WriteAllText(Path.Combine(workDir, "notes.txt"), notes);
         File.WriteAllText(Path.Combine(workDir, "data.xyz"), "no filter");
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(workDir, true);
     }
 
     /// <param name="file">A file in build/, or an absolute path</param>
