@@ -64,6 +64,11 @@ static HRESULT NotImplemented(void)
     return E_NOTIMPL;
 }
 
+static ULONG FilterAddRef(TextFilter *self)
+{
+    return __sync_add_and_fetch(&self->refs, 1);
+}
+
 static HRESULT FilterQueryInterface(TextFilter *self, const GUID *iid, void **out)
 {
     if (SAME(iid, &IID_IUnknown) || SAME(iid, &IID_IFilter))
@@ -75,13 +80,8 @@ static HRESULT FilterQueryInterface(TextFilter *self, const GUID *iid, void **ou
         *out = NULL;
         return E_NOINTERFACE;
     }
-    __sync_add_and_fetch(&self->refs, 1);
+    FilterAddRef(self);
     return S_OK;
-}
-
-static ULONG FilterAddRef(TextFilter *self)
-{
-    return __sync_add_and_fetch(&self->refs, 1);
 }
 
 static ULONG FilterRelease(TextFilter *self)
