@@ -132,8 +132,11 @@ public sealed class FilterTextReader : TextReader
 
                     switch (textResult)
                     {
+                        case 0:
+                            break;
                         case (UInt32)IFilterReturnCodes.FILTER_S_LAST_TEXT:
                         case (UInt32)IFilterReturnCodes.FILTER_E_NO_MORE_TEXT:
+                        default:
                             gotTextLastTime = false;
                             break;
                     }

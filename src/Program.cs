@@ -138,8 +138,8 @@ internal sealed class Program
                 psi.FileName = realProcessFilePath;
                 psi.UseShellExecute = false;
 
+                using (Process p = new Process())
                 {
-                    Process p = new Process();
                     p.StartInfo = psi;
 
                     p.Start();

@@ -33,8 +33,10 @@ public sealed class TextConverter
         }
 
         StreamWriter sw = new StreamWriter(destPath, false, System.Text.Encoding.Unicode);
-        sw.Write(source);
-        sw.Close();
+        using (sw)
+        {
+            sw.Write(source);
+        }
     }
 
 }

@@ -1,7 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text;
+using System.Threading.Tasks;
+using SolroNor.IFilter;
 using Xunit;
 
 /// <summary>
@@ -138,5 +142,44 @@ public class ExtractTextTests : IDisposable
             }
         }
         Assert.Equal(notes, text.ToString());
+    }
+
+    /// <summary>
+    /// A filter with one text chunk, whose GetText fails with E_FAIL
+    /// </summary>
+    class FailingFilter : IFilter
+    {
+        bool chunkGiven = false;
+
+        public IFilterReturnCodes Init(UInt32 grfFlags, UInt32 cAttributes, IntPtr aAttributes, out UInt32 pFlags)
+        {
+            pFlags = 0;
+            return 0;
+        }
+
+        public IFilterReturnCodes GetChunk(out IFILTER_INIT pStat)
+        {
+            pStat = new IFILTER_INIT();
+            pStat.flags = IFILTER_FLAGS.IFILTER_FLAGS_TEXT_IN_CHUNK;
+            bool given = chunkGiven;
+            chunkGiven = true;
+            return given ? IFilterReturnCodes.FILTER_E_END_OF_CHUNKS : 0;
+        }
+
+        public IFilterReturnCodes GetText(ref UInt32 pcwcBuffer, IntPtr awcBuffer)
+        {
+            return (IFilterReturnCodes)0x80004005;
+        }
+    }
+
+    [Fact]
+    public void FilterTextReader_GetTextFails_EndsTheRead()
+    {
+        FilterTextReader reader = (FilterTextReader)FormatterServices.GetUninitializedObject(typeof(FilterTextReader));
+        GC.SuppressFinalize(reader);
+        typeof(FilterTextReader).GetField("ifilter", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(reader, new FailingFilter());
+        Task<String> read = Task.Run(() => reader.ReadToEnd());
+        Assert.True(read.Wait(5000));
+        Assert.Equal("", read.Result);
     }
 }
