@@ -12,7 +12,7 @@ public sealed class FilterTextReader : TextReader
 {
     private SolroNor.IFilter.IFilter ifilter;
     private bool finished = false;
-    private IFILTER_INIT chunkInfo;
+    private STAT_CHUNK chunkInfo;
     private bool gotTextLastTime = false;
     private char[] extraBuffer = null;
 
@@ -92,7 +92,7 @@ public sealed class FilterTextReader : TextReader
                 {
                     UInt32 x = (UInt32)ifilter.GetChunk(out chunkInfo);
                     gotTextLastTime = (0 == x &&
-                        (chunkInfo.flags & IFILTER_FLAGS.IFILTER_FLAGS_TEXT_IN_CHUNK) != 0);
+                        (chunkInfo.flags & CHUNKSTATE.CHUNK_TEXT) != 0);
                     if (x == (UInt32)IFilterReturnCodes.FILTER_E_END_OF_CHUNKS)
                         notGettingText++;
                     if (notGettingText > 1)

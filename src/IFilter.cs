@@ -15,21 +15,21 @@ namespace SolroNor.IFilter
         IFilterReturnCodes Init(UInt32 grfFlags, UInt32 cAttributes, IntPtr aAttributes, out UInt32 pFlags);
 
         [PreserveSig]
-        IFilterReturnCodes GetChunk(out IFILTER_INIT pStat);
+        IFilterReturnCodes GetChunk(out STAT_CHUNK pStat);
 
         [PreserveSig]
         IFilterReturnCodes GetText(ref UInt32 pcwcBuffer, IntPtr awcBuffer);
     }
 
     /// <summary>
-    /// The chunk GetChunk describes (Windows' STAT_CHUNK)
+    /// The chunk GetChunk describes
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    public struct IFILTER_INIT
+    public struct STAT_CHUNK
     {
         public UInt32 idChunk;
         public Int32 breakType;
-        public IFILTER_FLAGS flags;
+        public CHUNKSTATE flags;
         public UInt32 locale;
         public Guid attributeGuidPropSet;
         public UInt32 attributeKind;
@@ -43,9 +43,9 @@ namespace SolroNor.IFilter
     /// What a chunk holds
     /// </summary>
     [Flags]
-    public enum IFILTER_FLAGS
+    public enum CHUNKSTATE
     {
-        IFILTER_FLAGS_TEXT_IN_CHUNK = 1
+        CHUNK_TEXT = 1
     }
 
     /// <summary>

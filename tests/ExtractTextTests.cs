@@ -157,10 +157,10 @@ public class ExtractTextTests : IDisposable
             return 0;
         }
 
-        public IFilterReturnCodes GetChunk(out IFILTER_INIT pStat)
+        public IFilterReturnCodes GetChunk(out STAT_CHUNK pStat)
         {
-            pStat = new IFILTER_INIT();
-            pStat.flags = IFILTER_FLAGS.IFILTER_FLAGS_TEXT_IN_CHUNK;
+            pStat = new STAT_CHUNK();
+            pStat.flags = CHUNKSTATE.CHUNK_TEXT;
             bool given = chunkGiven;
             chunkGiven = true;
             return given ? IFilterReturnCodes.FILTER_E_END_OF_CHUNKS : 0;
