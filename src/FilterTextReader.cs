@@ -90,10 +90,10 @@ public sealed class FilterTextReader : TextReader
             {
                 if (!gotTextLastTime)
                 {
-                    UInt32 x = (UInt32)ifilter.GetChunk(out chunkInfo);
-                    gotTextLastTime = (0 == x &&
+                    UInt32 chunkResult = (UInt32)ifilter.GetChunk(out chunkInfo);
+                    gotTextLastTime = (0 == chunkResult &&
                         (chunkInfo.flags & CHUNKSTATE.CHUNK_TEXT) != 0);
-                    if (x == (UInt32)IFilterReturnCodes.FILTER_E_END_OF_CHUNKS)
+                    if (chunkResult == (UInt32)IFilterReturnCodes.FILTER_E_END_OF_CHUNKS)
                         notGettingText++;
                     if (notGettingText > 1)
                         finished = true;
