@@ -21,8 +21,7 @@ internal sealed class Program
 
     static int MainWork(string[] args)
     {
-        int retCode = RealMain(args);
-        return retCode;
+        return RealMain(args);
     }
 
     static int RealMain(string[] args)
@@ -113,7 +112,7 @@ internal sealed class Program
         catch (Exception Ex)
         {
             Console.ForegroundColor = ConsoleColor.Red;
-            Console.WriteLine(Ex.Message.ToString());
+            Console.WriteLine(Ex.Message);
             Console.ForegroundColor = ConsoleColor.Gray;
             return 1;
         }
